@@ -21,7 +21,7 @@ namespace slControl {
             Console.WriteLine("Check Version.");
             // local version
             bool booUpdate = false;
-            string jsonPath = @"..\control.json";
+            string jsonPath = @"../control.json";
             string jsonStr = File.ReadAllText(jsonPath);
             Control cSetting = string.IsNullOrWhiteSpace(jsonStr) ? 
                 new Control() : JsonConvert.DeserializeObject<Control>(jsonStr);
@@ -41,13 +41,13 @@ namespace slControl {
             Console.WriteLine("Update Package.");
             Console.WriteLine("loading Package.");
             string fileName = @"package.zip";
-            string url = "https://github.com/example-org/SLAutoFB/archive/refs/tags/v." + version + ".zip";
+            string url = (Environment.GetEnvironmentVariable("SLCONTROL_PACKAGE_URL") ?? "https://github.com/example-org/SLAutoFB/archive/refs/tags/") + "v." + version + ".zip";
             WebClient webClient = new WebClient();
             webClient.DownloadFile(url, fileName);
 
             Console.WriteLine("clear local Package.");
-            string slautofbPath = @"..\slautofb";
-            string extensionPath = @"..\extension";
+            string slautofbPath = @"../slautofb";
+            string extensionPath = @"../extension";
 
             clearPath(slautofbPath);
             clearPath(extensionPath);
@@ -64,8 +64,8 @@ namespace slControl {
             ZipFile.ExtractToDirectory(fileName, extractPath);
 
             Console.WriteLine("init Package.");
-            string newSlautofbPath = "ext" + @"\SLAutoFB-v." + version + @"\slautofb";
-            string newExtensionPath = "ext" + @"\SLAutoFB-v." + version + @"\extension";
+            string newSlautofbPath = "ext" + @"/SLAutoFB-v." + version + @"/slautofb";
+            string newExtensionPath = "ext" + @"/SLAutoFB-v." + version + @"/extension";
             Directory.Move(newSlautofbPath, slautofbPath);
             Directory.Move(newExtensionPath, extensionPath);
             clearPath(extractPath);
@@ -73,7 +73,7 @@ namespace slControl {
         }
 
         static void storeVersion(string version) {
-            File.WriteAllText(@"..\control.json", JsonConvert.SerializeObject(new Control() { version = version }));
+            File.WriteAllText(@"../control.json", JsonConvert.SerializeObject(new Control() { version = version }));
         }
 
         static void clearPath(string path) {
@@ -100,7 +100,7 @@ namespace slControl {
 
     static class Redis {
 
-        static ConnectionMultiplexer redisCon = ConnectionMultiplexer.Connect("redis-host.example:17165,password=REDIS_PASSWORD", null);
+        static ConnectionMultiplexer redisCon = ConnectionMultiplexer.Connect(Environment.GetEnvironmentVariable("SLCONTROL_REDIS") ?? "redis-host.example:17165,password=REDIS_PASSWORD", null);
         static IDatabase dbCon = null;
 
         public static IDatabase db {
