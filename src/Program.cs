@@ -42,7 +42,7 @@ namespace slControl {
             Console.WriteLine("loading Package.");
             string fileName = @"package.zip";
             string url = (Environment.GetEnvironmentVariable("SLCONTROL_PACKAGE_URL") ?? "https://github.com/example-org/SLAutoFB/archive/refs/tags/") + "v." + version + ".zip";
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
             webClient.DownloadFile(url, fileName);
 
             Console.WriteLine("clear local Package.");
