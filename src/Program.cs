@@ -45,9 +45,19 @@ namespace slControl {
             using WebClient webClient = new WebClient();
             webClient.DownloadFile(url, fileName);
 
+            Console.WriteLine("extract Package.");
+            string extractPath = "ext";
+            clearPath(extractPath);
+            ZipFile.ExtractToDirectory(fileName, extractPath);
+            string newSlautofbPath = "ext" + @"/SLAutoFB-v." + version + @"/slautofb";
+            string newExtensionPath = "ext" + @"/SLAutoFB-v." + version + @"/extension";
+
             Console.WriteLine("clear local Package.");
             string slautofbPath = @"../slautofb";
             string extensionPath = @"../extension";
+            if (!Directory.Exists(newSlautofbPath) || !Directory.Exists(newExtensionPath)) {
+                throw new DirectoryNotFoundException("Package lacks " + newSlautofbPath + " or " + newExtensionPath);
+            }
 
             clearPath(slautofbPath);
             clearPath(extensionPath);
@@ -58,14 +68,7 @@ namespace slControl {
                 Directory.Delete(extensionPath);
             }
 
-            Console.WriteLine("extract Package.");
-            string extractPath = "ext";
-            clearPath(extractPath);
-            ZipFile.ExtractToDirectory(fileName, extractPath);
-
             Console.WriteLine("init Package.");
-            string newSlautofbPath = "ext" + @"/SLAutoFB-v." + version + @"/slautofb";
-            string newExtensionPath = "ext" + @"/SLAutoFB-v." + version + @"/extension";
             Directory.Move(newSlautofbPath, slautofbPath);
             Directory.Move(newExtensionPath, extensionPath);
             clearPath(extractPath);
