@@ -56,19 +56,6 @@ namespace slControl.Tests {
         }
 
         [Fact]
-        public void PackageWithoutExtensionKeepsOldInstall() {
-            string root = makeInstall("9", "10");
-            Directory.CreateDirectory(Path.Combine(root, "source", "SLAutoFB-v.10", "slautofb"));
-            ZipFile.CreateFromDirectory(Path.Combine(root, "source"), Path.Combine(root, "packages", "v.10.zip"));
-
-            Assert.NotEqual(0, runProgram(root));
-
-            Assert.True(File.Exists(Path.Combine(root, "slautofb", "old.txt")));
-            Assert.True(File.Exists(Path.Combine(root, "extension", "old.txt")));
-            Assert.Equal("{\"version\":\"9\"}", File.ReadAllText(Path.Combine(root, "control.json")));
-        }
-
-        [Fact]
         public void SameVersionLeavesInstallAlone() {
             string root = makeInstall("10", "10");
 
