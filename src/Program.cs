@@ -26,7 +26,7 @@ namespace slControl {
             Control cSetting = string.IsNullOrWhiteSpace(jsonStr) ? 
                 new Control() : JsonConvert.DeserializeObject<Control>(jsonStr);
             // redis version
-            rVersion = (string)Redis.db.StringGet("version");
+            rVersion = Redis.db.StringGet("version");
             Int64 currentVersion = System.Convert.ToInt64(cSetting.version);
             Int64 nowVersion = System.Convert.ToInt64(rVersion);
             Console.WriteLine($"current Version: {currentVersion}");
