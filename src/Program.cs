@@ -49,8 +49,8 @@ namespace slControl {
             string extractPath = "ext";
             clearPath(extractPath);
             ZipFile.ExtractToDirectory(fileName, extractPath);
-            string newSlautofbPath = "ext" + @"/SLAutoFB-v." + version + @"/slautofb";
-            string newExtensionPath = "ext" + @"/SLAutoFB-v." + version + @"/extension";
+            string newSlautofbPath = extractPath + @"/SLAutoFB-v." + version + @"/slautofb";
+            string newExtensionPath = extractPath + @"/SLAutoFB-v." + version + @"/extension";
 
             Console.WriteLine("clear local Package.");
             string slautofbPath = @"../slautofb";
