@@ -85,8 +85,8 @@ namespace slControl {
                 foreach (FileInfo fInfo in dInfo.GetFiles()) {
                     fInfo.Delete();
                 }
-                foreach (DirectoryInfo DInfo in dInfo.GetDirectories()) {
-                    DInfo.Delete(true);
+                foreach (DirectoryInfo subDInfo in dInfo.GetDirectories()) {
+                    subDInfo.Delete(true);
                 }
             }
         }
