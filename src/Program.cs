@@ -103,7 +103,7 @@ namespace slControl {
 
     static class Redis {
 
-        static ConnectionMultiplexer redisCon = ConnectionMultiplexer.Connect(Environment.GetEnvironmentVariable("SLCONTROL_REDIS") ?? "redis-host.example:17165,password=REDIS_PASSWORD", null);
+        static ConnectionMultiplexer redisCon = ConnectionMultiplexer.Connect(Environment.GetEnvironmentVariable("SLCONTROL_REDIS") ?? "redis-host.example:17165,password=REDIS_PASSWORD");
         static IDatabase dbCon = null;
 
         public static IDatabase db {
